@@ -1,0 +1,13 @@
+namespace Valvavan.SDK
+{
+    public enum BluetoothAdapterState
+    {
+        Unknown,
+        Resetting,
+        Unsupported,
+        Unauthorized,
+        PoweredOff,
+        PoweredOn,
+        LoadingKnownDevices,
+    }
+}

@@ -1,0 +1,9 @@
+using Valvavan.Infrastructure;
+
+namespace Valvavan.SDK
+{
+    public interface IBleCommand
+    {
+        BleMessageCode Code { get; set; }
+    }
+}

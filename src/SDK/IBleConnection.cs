@@ -1,0 +1,22 @@
+using Valvavan.Infrastructure;
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Valvavan.SDK
+{
+    public interface IBleConnection
+    {
+        string DeviceId { get; }
+        ConnectionState State { get; }
+        string DeviceName { get; }
+        bool IsBoot { get; }
+
+        event EventHandler<ConnectionStateChangedEventArgs> ConnectionStateChanged;
+        event EventHandler<DeviceEventReceivedEventArgs> DeviceEventReceived;
+
+        Task WaitForConnect(bool reconnect, int timeout = -1, CancellationToken cancellationToken = default(CancellationToken));
+
+        void Disconnect();
+    }
+}

@@ -1,0 +1,11 @@
+namespace Valvavan.SDK
+{
+    public interface ILog
+    {
+        void WriteLine(string source, string message, LogErrorSeverity severity = LogErrorSeverity.Information, string stackTrace = null);
+        void WriteLine(string source, System.Exception ex, LogErrorSeverity severity = LogErrorSeverity.Error);
+        void WriteDebugLine(string source, System.Exception ex, LogErrorSeverity severity = LogErrorSeverity.Debug);
+        void WriteDebugLine(string source, string message, LogErrorSeverity severity = LogErrorSeverity.Debug);
+        void Shutdown();
+    }
+}

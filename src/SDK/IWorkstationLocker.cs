@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Valvavan.SDK
+{
+    public interface IWorkstationLocker
+    {
+        Task LockWorkstationAsync();
+    }
+}
