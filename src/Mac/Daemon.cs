@@ -308,7 +308,7 @@ namespace Valvavan.Mac
 					result.SetValueForKey(GetNSObject(longOperation.TotalProgress), new NSString("TotalProgress"));
 
 					NSData data = NSKeyedArchiver.ArchivedDataWithRootObject(result);
-					SendDataToPort((int)ServerEvents.UpdateLongOperation, data);
+					SendDataToPort((int)ServerEvent.LongOperationUpdated, data);
 				}
 				catch (Exception ex)
 				{
@@ -336,7 +336,7 @@ namespace Valvavan.Mac
 					result.SetValueForKey(GetNSObject(info.ChangelogContent), new NSString("ChangelogContent"));
 
 					NSData data = NSKeyedArchiver.ArchivedDataWithRootObject(result);
-					SendDataToPort((int)ServerEvents.UpdateFirmwareAvailable, data);
+					SendDataToPort((int)ServerEvent.FirmwareUpdateAvailable, data);
 				}
 				catch (Exception ex)
 				{
@@ -426,7 +426,7 @@ namespace Valvavan.Mac
 		void ConnectDiscoveredDevice(NSDictionary parameters)
 		{
 			var id = parameters.ValueForKey(new NSString("Id")) as NSUuid;
-			connectionManager.ConnectDiscoveredDeviceAsync(id.AsString());
+			connectionManager.ConnectDiscoveredDeviceAsync(id.AsString(), null);
 		}
 
 		private void ConnectionManager_DiscoveredDeviceAdded(object sender, DiscoveredDeviceAddedEventArgs e)
@@ -447,7 +447,7 @@ namespace Valvavan.Mac
 
 					NSData data = NSKeyedArchiver.ArchivedDataWithRootObject(resultDict);
 
-					SendDataToPort((int)ServerEvents.DiscoveryDeviceFound, data);
+					SendDataToPort((int)ServerEvent.DeviceDiscovered, data);
 				}
 				catch (Exception ex)
 				{
@@ -462,7 +462,7 @@ namespace Valvavan.Mac
 			{
 				try
 				{
-					SendDataToPort((int)ServerEvents.DiscoveryDeviceStopped, null);
+					SendDataToPort((int)ServerEvent.DiscoveryStopped, null);
 				}
 				catch (Exception ex)
 				{
@@ -486,7 +486,7 @@ namespace Valvavan.Mac
 
 					NSData data = NSKeyedArchiver.ArchivedDataWithRootObject(resultDict);
 
-					SendDataToPort((int)ServerEvents.AdapterStateChanged, data);
+					SendDataToPort((int)ServerEvent.AdapterStateChanged, data);
 
 					if (e.NewState == BluetoothAdapterState.PoweredOff)
 					{
@@ -584,7 +584,7 @@ namespace Valvavan.Mac
 			try
 			{
 
-				Console.WriteLine(await connectionManager.ConnectDiscoveredDeviceAsync(id));
+				Console.WriteLine(await connectionManager.ConnectDiscoveredDeviceAsync(id, null));
 			}
 			catch (Exception ex)
 			{
@@ -879,7 +879,7 @@ namespace Valvavan.Mac
 
 				NSData data = NSKeyedArchiver.ArchivedDataWithRootObject(result);
 
-				SendDataToPort((int)ServerEvents.UpdatePmAccounts, data);
+				SendDataToPort((int)ServerEvent.PmAccountsChanged, data);
 			});
 		}
 
@@ -973,7 +973,7 @@ namespace Valvavan.Mac
 						GetDevicesProximity(resultDict);
 
 						NSData data = NSKeyedArchiver.ArchivedDataWithRootObject(resultDict);
-						SendDataToPort((int)ServerEvents.DeviceProximityUpdated, data);
+						SendDataToPort((int)ServerEvent.ProximityUpdated, data);
 					}
 					catch (Exception ex)
 					{
@@ -1010,7 +1010,7 @@ namespace Valvavan.Mac
 					result.SetValueForKey(GetNSObject((int)code), new NSString("Code"));
 
 					NSData data = NSKeyedArchiver.ArchivedDataWithRootObject(result);
-					SendDataToPort((int)ServerEvents.DeviceButtonPressed, data);
+					SendDataToPort((int)ServerEvent.DeviceButtonPress, data);
 				}
 				catch (Exception ex)
 				{
@@ -1029,7 +1029,7 @@ namespace Valvavan.Mac
 					GetDevices(resultDict);
 
 					NSData data = NSKeyedArchiver.ArchivedDataWithRootObject(resultDict);
-					SendDataToPort((int)ServerEvents.DeviceUpdated, data);
+					SendDataToPort((int)ServerEvent.DevicesUpdated, data);
 				}
 				catch (Exception ex)
 				{
