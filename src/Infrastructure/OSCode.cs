@@ -1,0 +1,7 @@
+namespace Valvavan.Infrastructure
+{
+    public enum OSCode
+    {
+        Mac = 1,
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Valvavan.Infrastructure
+{
+    public class RssiChangedEventErgs : EventArgs
+    {
+    }
+}

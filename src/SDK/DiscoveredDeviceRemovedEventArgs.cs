@@ -1,0 +1,8 @@
+using System;
+
+namespace Valvavan.SDK
+{
+    public class DiscoveredDeviceRemovedEventArgs : EventArgs
+    {
+    }
+}
