@@ -607,8 +607,7 @@ namespace Valvavan.MaciosSDK
         }
 
         /// <summary>
-        /// Raises AdapterStateChanged only on an actual change. The event reads the field when the
-        /// task runs, so the reported new state can already be a later value.
+        /// Raises AdapterStateChanged only on an actual change, with the states of that change.
         /// </summary>
         public BluetoothAdapterState State
         {
@@ -625,7 +624,7 @@ namespace Valvavan.MaciosSDK
 #pragma warning disable 4014
                     Task.Run(() =>
                     {
-                        AdapterStateChanged?.Invoke(this, new AdapterStateChangedEventArgs(oldAdapterState, adapterState));
+                        AdapterStateChanged?.Invoke(this, new AdapterStateChangedEventArgs(oldAdapterState, value));
                     });
 #pragma warning restore 4014
                 }
