@@ -27,8 +27,8 @@ namespace Valvavan.Mac
             // construction.
             AppsTableNo = 41;
             // App and user settings share one folder on this platform.
-            AppSettingsFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/Valvavan Safe/Settings";
-            UserSettingsFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/Valvavan Safe/Settings";
+            AppSettingsFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify) + "/Valvavan Safe/Settings";
+            UserSettingsFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify) + "/Valvavan Safe/Settings";
             BackupFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "valvavan/backup");
             // The entry assembly's full four-part version is appended, unlike the three-part form
             // used for native values.
