@@ -188,6 +188,9 @@ namespace Valvavan.MaciosSDK
                         // Known devices are loaded off the callback thread; LoadKnownConnections
                         // moves the state to PoweredOn when it finishes.
                         newState = BluetoothAdapterState.LoadingKnownDevices;
+                        // Set before the load starts, else a quick load finds the old state, and
+                        // the state stays LoadingKnownDevices.
+                        State = newState;
 #pragma warning disable 4014
                         Task.Run(() =>
                         {
