@@ -62,7 +62,15 @@ namespace Valvavan.Tests.Harness
             Environment.SetEnvironmentVariable("TMPDIR", Folder);
             SaveWorld();
             Ui = new UiPort();
-            Start();
+            try
+            {
+                Start();
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public string HostSettingsPath
