@@ -255,7 +255,8 @@ namespace Valvavan.SDK
                             using (var cryptoStream = new CryptoStream(fileStream, aes.CreateDecryptor(), CryptoStreamMode.Read))
                             {
                                 var decryptedBlock = new byte[aes.BlockSize];
-                                cryptoStream.Read(decryptedBlock, 0, decryptedBlock.Length);
+                                // CryptoStream.Read may return fewer bytes than asked on .NET Core
+                                cryptoStream.ReadExactly(decryptedBlock, 0, decryptedBlock.Length);
 
                                 // Проверка флагов и прочих данных
                                 if (decryptedBlock[1] != 0 || decryptedBlock[2] != 2 || decryptedBlock[3] != 40)
