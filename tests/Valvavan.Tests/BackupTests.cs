@@ -45,7 +45,7 @@ namespace Valvavan.Tests
                 done.AssertOk();
                 var progress = host.Ui.Events(ServerEvent.LongOperationUpdated, mark)
                     .Where(x => x.Int("LongOperationId") == done.Int("LongOperationId")).Select(x => x.Double("Progress")).Distinct().ToList();
-                Assert.True(progress.Count > 1 && progress.Max() > 90 && progress.Max() <= 100, string.Join(" ", progress));
+                Assert.True(progress.Count > 1 && progress.Max() == 100, string.Join(" ", progress));
 
                 string records = Decrypt(File.ReadAllBytes(file), Password);
                 Assert.Contains("<Table>34</Table>", records);

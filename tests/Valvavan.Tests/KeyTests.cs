@@ -145,12 +145,12 @@ namespace Valvavan.Tests
                 var id = host.ConnectKey();
                 var usage = host.Ui.Request(ServerRequest.GetStorageUsage, ("Id", id));
                 usage.AssertOk();
-                Assert.Equal((32768, 32756, 1), (usage.Int("TotalSpace"), usage.Int("FreeSpace"), usage.Int("RecordCount")));
+                Assert.Equal((32768, 32756, 0), (usage.Int("TotalSpace"), usage.Int("FreeSpace"), usage.Int("RecordCount")));
 
                 // Linking the key to a login makes the daemon store the account password on it.
                 host.Ui.Request(ServerRequest.InitializeDevice, ("Id", id), ("Login", "alice@example.com"), ("Password", "alice-pw")).AssertOk();
                 var deadline = DateTime.UtcNow.AddSeconds(20);
-                while ((usage = host.Ui.Request(ServerRequest.GetStorageUsage, ("Id", id))).Int("RecordCount") == 1)
+                while ((usage = host.Ui.Request(ServerRequest.GetStorageUsage, ("Id", id))).Int("RecordCount") == 0)
                 {
                     Assert.True(DateTime.UtcNow < deadline, "no record was written");
                     System.Threading.Thread.Sleep(200);

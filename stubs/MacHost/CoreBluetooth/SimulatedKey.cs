@@ -203,7 +203,8 @@ namespace CoreBluetooth
                     int used = tables.Values.Sum(t => t.Values.Sum(v => 4 + v.Length));
                     r.AddRange(BitConverter.GetBytes(Capacity));
                     r.AddRange(BitConverter.GetBytes(Capacity - used));
-                    r.AddRange(ShortBytes((short)tables.Values.Sum(t => t.Count)));
+                    // The record count leaves out the key's own timestamp record.
+                    r.AddRange(ShortBytes((short)tables.Where(t => t.Key != TimestampTable).Sum(t => t.Value.Count)));
                     break;
                 case StorageRead:
                     if (Table(Short(m, 1)).TryGetValue(Short(m, 3), out byte[] record))
