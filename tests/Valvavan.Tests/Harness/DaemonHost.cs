@@ -41,7 +41,7 @@ namespace Valvavan.Tests.Harness
     /// </summary>
     public sealed class DaemonHost : IDisposable
     {
-        static readonly string BaseTemp = Path.GetTempPath();
+        internal static readonly string BaseTemp = Path.GetTempPath();
 
         readonly List<string> output = new List<string>();
         Process process;

@@ -31,7 +31,7 @@ namespace Valvavan.Tests.Harness
                 if (process != null)
                     return;
 
-                Folder = Path.Combine(Path.GetTempPath(), "portal" + Guid.NewGuid().ToString("N").Substring(0, 8));
+                Folder = Path.Combine(DaemonHost.BaseTemp, "portal" + Guid.NewGuid().ToString("N").Substring(0, 8));
                 Directory.CreateDirectory(Folder);
                 File.WriteAllBytes(Path.Combine(Folder, "firmware.img"), FirmwareImage.Build(1, 3, 0));
 
