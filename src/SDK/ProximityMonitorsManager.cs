@@ -227,6 +227,10 @@ namespace Valvavan.SDK
             if (deviceProximityMonitor == null)
                 throw new ValvavanException(ValvavanErrorCode.ErrorSendingCliCommand);
 
+            // The UI sends no key; the one saved before is kept.
+            if (settings.UnlockPasswordKey <= 0)
+                settings.UnlockPasswordKey = deviceProximityMonitor.UnlockPasswordKey;
+
             //Settings validation
             if (settings.IsEnabled && settings.UnlockPasswordKey <= 0 && string.IsNullOrWhiteSpace(settings.Password))
                 throw new ValvavanException(ValvavanErrorCode.SettingsPasswordEmpty);

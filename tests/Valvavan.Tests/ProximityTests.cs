@@ -50,6 +50,10 @@ namespace Valvavan.Tests
                 }
                 Assert.Equal((true, true, 30, 60, "me", key), (device.Bool("UseToLockUnlockPC"), device.Bool("IsManualUnlock"),
                     device.Int("LockProximity"), device.Int("UnlockProximity"), device.Str("UnlockLogin"), device.Int("UnlockPasswordKey")));
+
+                // Without a password the saved key stays.
+                Update(host, id, false, "me", null).AssertOk();
+                Assert.Equal(key, DaemonHost.FindDevice(host.Ui.Request(ServerRequest.GetDevices), id).Int("UnlockPasswordKey"));
             }
         }
 
