@@ -15,18 +15,17 @@ namespace Valvavan.SDK
     /// </summary>
     public class FirmwareUpdateChecker : Logger, IFirmwareUpdateChecker
     {
-        /// <summary> An entry of the portal's firmware list. </summary>
-        class FirmwareEntry
+        /// <summary> An entry of the portal's firmware list: an update for every key of its device type. </summary>
+        class FirmwareEntry : FirmwareUpdateInfo
         {
             public byte DeviceType { get; set; }
-            public string Title { get; set; }
-            public string Name { get; set; }
-            public string Version { get; set; }
-            public string Bootloader { get; set; }
-            public string Url { get; set; }
-            public string Md5sum { get; set; }
-            public string Changelog { get; set; }
-            public string ChangelogContent { get; set; }
+
+            public FirmwareUpdateInfo ForDevice(string deviceId)
+            {
+                var info = (FirmwareUpdateInfo)MemberwiseClone();
+                info.DeviceId = deviceId;
+                return info;
+            }
         }
 
         readonly IBleDevicesManager devicesManager;
@@ -61,18 +60,7 @@ namespace Valvavan.SDK
                 if (newest == null || (allowSkip && IsSkipped(device.Id, Version.Parse(newest.Version))))
                     continue;
 
-                found[device.Id] = new FirmwareUpdateInfo
-                {
-                    DeviceId = device.Id,
-                    Title = newest.Title,
-                    Name = newest.Name,
-                    Version = newest.Version,
-                    Bootloader = newest.Bootloader,
-                    Url = newest.Url,
-                    Md5sum = newest.Md5sum,
-                    Changelog = newest.Changelog,
-                    ChangelogContent = newest.ChangelogContent,
-                };
+                found[device.Id] = newest.ForDevice(device.Id);
             }
 
             lock (updates)

@@ -25,8 +25,8 @@ namespace Valvavan.Tests
         {
             using (var host = new DaemonHost())
             {
-                int first = Reserve(host);
-                Assert.NotEqual(first, Reserve(host));
+                int first = host.ReserveLongOperation();
+                Assert.NotEqual(first, host.ReserveLongOperation());
             }
         }
 
@@ -100,7 +100,7 @@ namespace Valvavan.Tests
             {
                 var id = host.LogonWithKey();
                 string file = Path.Combine(host.Folder, "key.backup");
-                int operation = Reserve(host);
+                int operation = host.ReserveLongOperation();
                 int mark = host.Ui.Mark;
                 host.Ui.Request(ServerRequest.BackupDeviceData, ("Id", id), ("LongOperationId", operation), ("FilePath", file), ("Password", Password)).AssertOk();
                 host.Ui.Request(ServerRequest.StopLongOperation, ("LongOperationId", operation), ("Timeout", 10000)).AssertOk();
@@ -162,14 +162,9 @@ namespace Valvavan.Tests
 
         #region Helpers
 
-        static int Reserve(DaemonHost host)
-        {
-            return host.Ui.Request(ServerRequest.ReserveLongOperation).Int("LongOperationId");
-        }
-
         static NSDictionary Run(DaemonHost host, ServerRequest request, NSUuid id, string file, string password)
         {
-            int operation = Reserve(host);
+            int operation = host.ReserveLongOperation();
             int mark = host.Ui.Mark;
             host.Ui.Request(request, ("Id", id), ("LongOperationId", operation), ("FilePath", file), ("Password", password)).AssertOk();
             return WaitDone(host, operation, mark);

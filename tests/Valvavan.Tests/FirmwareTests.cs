@@ -66,13 +66,13 @@ namespace Valvavan.Tests
                 var entry = Check(host, 1);
                 string path = Path.Combine(host.Folder, "fw.img");
 
-                int lo = Reserve(host);
+                int lo = host.ReserveLongOperation();
                 int mark = host.Ui.Mark;
                 host.Ui.Request(ServerRequest.DownLoadFirmware, ("LongOperationId", lo), ("Url", entry.Str("Url")), ("FilePath", path), ("Md5sum", entry.Str("Md5sum"))).AssertOk();
                 WaitDone(host, lo, mark, ValvavanErrorCode.Ok);
                 Assert.Equal(File.ReadAllBytes(Path.Combine(Portal.Folder, "firmware.img")), File.ReadAllBytes(path));
 
-                lo = Reserve(host);
+                lo = host.ReserveLongOperation();
                 mark = host.Ui.Mark;
                 host.Ui.Request(ServerRequest.DownLoadFirmware, ("LongOperationId", lo), ("Url", entry.Str("Url")), ("FilePath", path), ("Md5sum", new string('0', 32))).AssertOk();
                 WaitDone(host, lo, mark, ValvavanErrorCode.FileIsCorrupted);
@@ -93,7 +93,7 @@ namespace Valvavan.Tests
                     string path = Path.Combine(host.Folder, $"fw{minor}.img");
                     File.WriteAllBytes(path, FirmwareImage.Build(1, minor, 0));
 
-                    int lo = Reserve(host);
+                    int lo = host.ReserveLongOperation();
                     int mark = host.Ui.Mark;
                     host.Ui.Request(ServerRequest.UpdateFirmware, ("Id", id), ("LongOperationId", lo), ("FilePath", path), ("UpdateBoot", updateBoot)).AssertOk();
                     WaitDone(host, lo, mark, ValvavanErrorCode.Ok);
@@ -120,7 +120,7 @@ namespace Valvavan.Tests
                 string path = Path.Combine(host.Folder, "notes.txt");
                 File.WriteAllText(path, "not a firmware image");
 
-                int lo = Reserve(host);
+                int lo = host.ReserveLongOperation();
                 int mark = host.Ui.Mark;
                 host.Ui.Request(ServerRequest.UpdateFirmware, ("Id", id), ("LongOperationId", lo), ("FilePath", path), ("UpdateBoot", false)).AssertOk();
                 Assert.False(WaitDone(host, lo, mark, ValvavanErrorCode.WrongImageFile).Bool("Result"));
@@ -136,7 +136,7 @@ namespace Valvavan.Tests
                 string path = Path.Combine(host.Folder, "fw.img");
                 File.WriteAllBytes(path, FirmwareImage.Build(1, 3, 0));
 
-                int lo = Reserve(host), second = Reserve(host);
+                int lo = host.ReserveLongOperation(), second = host.ReserveLongOperation();
                 int mark = host.Ui.Mark;
                 host.Ui.Request(ServerRequest.UpdateFirmware, ("Id", id), ("LongOperationId", lo), ("FilePath", path), ("UpdateBoot", true)).AssertOk();
                 host.Ui.Request(ServerRequest.UpdateFirmware, ("Id", id), ("LongOperationId", second), ("FilePath", path), ("UpdateBoot", true))
@@ -214,11 +214,6 @@ namespace Valvavan.Tests
             reply.AssertOk();
             Assert.Equal(count, reply.Int("FoundUpdatesCount"));
             return count == 0 ? null : host.Ui.WaitEvent(ServerEvent.FirmwareUpdateAvailable, null, mark);
-        }
-
-        static int Reserve(DaemonHost host)
-        {
-            return host.Ui.Request(ServerRequest.ReserveLongOperation).Int("LongOperationId");
         }
 
         /// <summary>

@@ -250,6 +250,11 @@ namespace Valvavan.Tests.Harness
             }
         }
 
+        public int ReserveLongOperation()
+        {
+            return Ui.Request(ServerRequest.ReserveLongOperation).Int("LongOperationId");
+        }
+
         public int DeviceState(NSUuid id)
         {
             return FindDevice(Ui.Request(ServerRequest.GetDevices), id).Int("State");
