@@ -221,6 +221,20 @@ namespace Valvavan.SDK
         /// <param name="transmit">Дескриптор ожидаемого ответа</param>
         private async void EnterRequestSendLoop(PendingTransmitDesc transmit)
         {
+            try
+            {
+                await SendLoopAsync(transmit);
+            }
+            catch (ValvavanException ex)
+            {
+                // A send on a closed link fails the request; escaping this async void method it
+                // would end the process.
+                HandleTransmitError(ex.ErrorCode);
+            }
+        }
+
+        private async Task SendLoopAsync(PendingTransmitDesc transmit)
+        {
             if (transmit.responseTimeout <= 0)
             {
                 await SendRequestDataAsync(transmit.requestData);

@@ -131,6 +131,12 @@ namespace Valvavan.Tests
             var waiting = new HidInputCommand("x").RunAsync(link, true, 5000);
             link.Disconnect();
             Assert.Equal(ValvavanErrorCode.DeviceNotConnected, ErrorOf(waiting));
+
+            // A write on a link that has just closed fails the command and takes the link down.
+            link.Connect();
+            link.Answer = p => throw new ValvavanException(ValvavanErrorCode.BleConnectionClosed);
+            Assert.Equal(ValvavanErrorCode.BleConnectionClosed, ErrorOf(new HidInputCommand("x").RunAsync(link, true, 5000)));
+            Assert.Equal(ConnectionState.Disconnected, link.State);
         }
 
         [Fact]
