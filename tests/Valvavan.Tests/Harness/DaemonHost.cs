@@ -55,7 +55,8 @@ namespace Valvavan.Tests.Harness
             get { return World.Keys[0]; }
         }
 
-        public DaemonHost()
+        /// <summary> Without start, the folder, settings and port are ready for a daemon in this process. </summary>
+        public DaemonHost(bool start = true)
         {
             Folder = Path.Combine(BaseTemp, "vk" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(Folder);
@@ -64,7 +65,8 @@ namespace Valvavan.Tests.Harness
             Ui = new UiPort();
             try
             {
-                Start();
+                if (start)
+                    Start();
             }
             catch
             {
@@ -115,9 +117,17 @@ namespace Valvavan.Tests.Harness
                 Assert.True(DateTime.UtcNow < deadline && !process.HasExited, "the daemon did not start:\n" + Output);
                 Thread.Sleep(100);
             }
-            while (World.Adapter == "PoweredOn" && Ui.Request(ServerRequest.GetAdapterState).Int("adapterState") != (int)BluetoothAdapterState.PoweredOn)
+            if (World.Adapter == "PoweredOn")
+                WaitPoweredOn();
+        }
+
+        public void WaitPoweredOn()
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            int state;
+            while ((state = Ui.Request(ServerRequest.GetAdapterState).Int("adapterState")) != (int)BluetoothAdapterState.PoweredOn)
             {
-                Assert.True(DateTime.UtcNow < deadline, "the adapter did not power on");
+                Assert.True(DateTime.UtcNow < deadline, "the adapter did not power on: " + state);
                 Thread.Sleep(100);
             }
         }
