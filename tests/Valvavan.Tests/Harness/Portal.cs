@@ -50,17 +50,18 @@ namespace Valvavan.Tests.Harness
                     RedirectStandardOutput = true,
                     UseShellExecute = false,
                 };
+                // Waits for the portal's own word: polling the port could connect a socket to
+                // itself and take the port before the portal binds it.
+                var listening = new ManualResetEventSlim();
                 process = Process.Start(info);
-                process.OutputDataReceived += (sender, e) => { };
+                process.OutputDataReceived += (sender, e) =>
+                {
+                    if (e.Data != null && e.Data.StartsWith("portal listening"))
+                        listening.Set();
+                };
                 process.BeginOutputReadLine();
                 AppDomain.CurrentDomain.ProcessExit += (sender, e) => process.Kill();
-
-                var deadline = DateTime.UtcNow.AddSeconds(30);
-                while (!IsListening(port))
-                {
-                    Assert.True(DateTime.UtcNow < deadline, "the portal did not start");
-                    Thread.Sleep(100);
-                }
+                Assert.True(listening.Wait(30000), "the portal did not start");
             }
         }
 
@@ -71,22 +72,6 @@ namespace Valvavan.Tests.Harness
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
-        }
-
-        static bool IsListening(int port)
-        {
-            try
-            {
-                using (var client = new TcpClient())
-                {
-                    client.Connect(IPAddress.Loopback, port);
-                    return true;
-                }
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
         }
     }
 
