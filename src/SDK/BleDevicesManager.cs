@@ -124,13 +124,17 @@ namespace Valvavan.SDK
         public bool IsUserDevice(string login, string deviceId)
         {
             BleDevice device = Find(deviceId);
-            return device != null &&
-                (string.IsNullOrEmpty(device.UserLogin) || device.UserLogin.Equals(login, StringComparison.OrdinalIgnoreCase));
+            return device != null && BelongsTo(device, login);
         }
 
         public IEnumerable<BleDevice> GetUserDevices(string login)
         {
-            return Devices.Where(x => IsUserDevice(login, x.Id)).ToList();
+            return Devices.Where(x => BelongsTo(x, login)).ToList();
+        }
+
+        static bool BelongsTo(BleDevice device, string login)
+        {
+            return string.IsNullOrEmpty(device.UserLogin) || device.UserLogin.Equals(login, StringComparison.OrdinalIgnoreCase);
         }
 
         public BleDevice Find(string deviceId)

@@ -200,9 +200,8 @@ namespace CoreBluetooth
                         r[1] = StatusFailed;
                     break;
                 case StorageUsage:
-                    int used = tables.Values.Sum(t => t.Values.Sum(v => 4 + v.Length));
                     r.AddRange(BitConverter.GetBytes(Capacity));
-                    r.AddRange(BitConverter.GetBytes(Capacity - used));
+                    r.AddRange(BitConverter.GetBytes(Capacity - Used()));
                     // The record count leaves out the key's own timestamp record.
                     r.AddRange(ShortBytes((short)tables.Where(t => t.Key != TimestampTable).Sum(t => t.Value.Count)));
                     break;
@@ -281,13 +280,18 @@ namespace CoreBluetooth
                 if (key == 0)
                     return 0;
             }
-            int used = tables.Values.Sum(t => t.Values.Sum(v => 4 + v.Length));
             int oldCost = table.TryGetValue(key, out byte[] old) ? 4 + old.Length : 0;
-            if (used - oldCost + 4 + data.Length > Capacity)
+            if (Used() - oldCost + 4 + data.Length > Capacity)
                 return 0;
             table[key] = data;
             Touch(tableNo);
             return key;
+        }
+
+        /// <summary> Bytes taken: each record costs 4 plus its length. </summary>
+        int Used()
+        {
+            return tables.Values.Sum(t => t.Values.Sum(v => 4 + v.Length));
         }
 
         /// <summary> A change to any other table stores the time in the timestamp table. </summary>
