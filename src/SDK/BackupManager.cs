@@ -297,7 +297,7 @@ namespace Valvavan.SDK
 
                         await deviceStorage.DeleteAllAsync(tableNo);
 
-                        longOperation.Progress = (double)operationsCompleated++ / operationsCount * 100d;
+                        longOperation.Progress = (double)++operationsCompleated / operationsCount * 100d;
                         longOperation.TotalProgress = longOperation.Progress; // total - задел на случай, когда будет несколько операций
                     }
 
@@ -307,7 +307,7 @@ namespace Valvavan.SDK
                             break;
 
                         await deviceStorage.WriteAsync(record.Table, record.Key, record.Data);
-                        longOperation.Progress = (double)operationsCompleated++ / operationsCount * 100d;
+                        longOperation.Progress = (double)++operationsCompleated / operationsCount * 100d;
                         longOperation.TotalProgress = longOperation.Progress; // total - задел на случай, когда будет несколько операций
                     }
                 }

@@ -82,7 +82,9 @@ namespace Valvavan.Tests
                 host.Ui.Request(ServerRequest.RemovePmAccount, ("Id", id), ("Key", key)).AssertOk();
                 Assert.Null(Account(host, id));
 
-                Restore(host, id, file, Password).AssertOk();
+                var done = Restore(host, id, file, Password);
+                done.AssertOk();
+                Assert.True(done.Double("Progress") == 100 && done.Double("TotalProgress") == 100, done.Double("Progress").ToString());
                 var deadline = DateTime.UtcNow.AddSeconds(30);
                 while (Account(host, id) == null)
                 {
