@@ -15,5 +15,11 @@ namespace Valvavan.Infrastructure
 
         /// <summary> How long the boosted RSSI readings are collected before a weak signal locks. </summary>
         public static readonly TimeSpan DelayBeforeWorkstationLock = TimeSpan.FromSeconds(3);
+
+        /// <summary> How long after a logon the first firmware update check comes. </summary>
+        public static readonly TimeSpan FirmwareUpdateCheckDelay = TimeSpan.FromSeconds(10);
+
+        /// <summary> How often the firmware update check comes while a user is logged on. </summary>
+        public static readonly TimeSpan FirmwareUpdateCheckPeriod = TimeSpan.FromDays(1);
     }
 }

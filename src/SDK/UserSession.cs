@@ -70,6 +70,7 @@ namespace Valvavan.SDK
             ValvavanCore.ConnectionManager.DiscoveredDeviceAdded += ConnectionManager_DiscoveredDeviceAdded;
             ValvavanCore.ConnectionManager.AdapterStateChanged += ConnectionManager_AdapterStateChanged;
             firmwareUpdateChecker.UpdateAvailable += FirmwareUpdateChecker_UpdateAvailable;
+            firmwareUpdateChecker.Start((int)Constants.FirmwareUpdateCheckDelay.TotalMilliseconds, (int)Constants.FirmwareUpdateCheckPeriod.TotalMilliseconds);
 
             foreach (var device in ValvavanCore.BleDevicesManager.Devices)
                 Follow(device);

@@ -44,6 +44,20 @@ namespace Valvavan.Tests
         }
 
         [Fact]
+        public void LogonAnnouncesTheKeysUpdateWithoutACheckRequest()
+        {
+            using (var host = new DaemonHost())
+            {
+                int mark = host.Ui.Mark;
+                var id = host.LogonWithKey();
+
+                var entry = host.Ui.WaitEvent(ServerEvent.FirmwareUpdateAvailable, null, mark);
+                Assert.Equal(id.AsString(), entry.Str("Id"));
+                Assert.Equal(Portal.FirmwareVersion, entry.Str("Version"));
+            }
+        }
+
+        [Fact]
         public void SkipFirmwareUpdateIsAcceptedAndTheUsersOwnCheckStillOffersTheVersion()
         {
             using (var host = new DaemonHost())
