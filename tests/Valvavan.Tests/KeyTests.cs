@@ -67,11 +67,18 @@ namespace Valvavan.Tests
                 Assert.Equal("1.2.10", device.Str("FirmwareVersion"));
                 Assert.Equal(host.Key.SerialNumber, device.Str("SerialNo"));
                 Assert.Contains(host.Key.Identifier, SettingsFile(host));
+                Harness.Portal.Start();
+                host.Logon();
+                host.Ui.Request(ServerRequest.InitializeDevice, ("Id", id), ("Login", Harness.Portal.Login), ("Password", Harness.Portal.Password)).AssertOk();
+                host.WaitLoaded(id);
 
                 mark = host.Ui.Mark;
                 host.Restart();
                 device = host.WaitDevice(id, x => x.Bool("IsConnected") && x.Bool("IsPropertiesLoaded"), mark);
                 Assert.Equal(host.Key.SerialNumber, device.Str("SerialNo"));
+                // The key keeps its storage, with the account password that keeps it initialized.
+                host.WaitLoaded(id);
+                Assert.True(DaemonHost.FindDevice(host.Ui.Request(ServerRequest.GetDevices), id).Bool("IsInitialized"));
             }
         }
 

@@ -1,16 +1,20 @@
 // Stands in for the hardware key itself (not a macOS API): one key from the host settings file,
 // reached through its two simulated peripherals, the normal key and its bootloader ("ValvavanBoot-").
-// It answers the device protocol (normal and boot commands), keeps its storage in memory for as long
-// as its identifier stays in the file, sends RSSI and button events, prints HID text and sound
-// requests on standard output, and switches to its bootloader and back for a firmware update.
+// It answers the device protocol (normal and boot commands), keeps its storage tables and firmware
+// version, as a real key's flash does, in a file per key identifier in the temp folder (TMPDIR) that
+// it saves after each change and loads when it is created, sends RSSI and button events, prints HID
+// text and sound requests on standard output, and switches to its bootloader and back for a firmware
+// update.
 // It keeps its own copy of the protocol numbers.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using MacHost;
@@ -36,7 +40,15 @@ namespace CoreBluetooth
         const short TimestampTable = 2, TimestampKey = 6, OtpTable = 37;
         const int Capacity = 32768;
 
+        /// <summary> What the key's flash keeps across restarts of the daemon. </summary>
+        sealed class Flash
+        {
+            public string FirmwareVersion { get; set; }
+            public Dictionary<short, SortedDictionary<short, byte[]>> Tables { get; set; }
+        }
+
         readonly CBCentralManager central;
+        readonly string flashPath;
         readonly Dictionary<short, SortedDictionary<short, byte[]>> tables = new Dictionary<short, SortedDictionary<short, byte[]>>();
         readonly List<byte> request = new List<byte>();
         int nextFragment;
@@ -70,6 +82,14 @@ namespace CoreBluetooth
             Settings = settings;
             firmwareVersion = settings.FirmwareVersion;
             Table(TimestampTable)[TimestampKey] = new byte[8];
+            flashPath = Path.Combine(Path.GetTempPath(), $"simulated-key-{id.ToString("D").ToUpperInvariant()}.json");
+            if (File.Exists(flashPath))
+            {
+                Flash flash = JsonSerializer.Deserialize<Flash>(File.ReadAllText(flashPath));
+                firmwareVersion = flash.FirmwareVersion;
+                foreach (var table in flash.Tables)
+                    tables[table.Key] = table.Value;
+            }
             Update(settings);
         }
 
@@ -77,7 +97,10 @@ namespace CoreBluetooth
         public void Update(KeySettings settings)
         {
             if (settings.FirmwareVersion != Settings.FirmwareVersion)
+            {
                 firmwareVersion = settings.FirmwareVersion;
+                SaveFlash();
+            }
             for (int i = Settings.ButtonPresses; i < settings.ButtonPresses; i++)
                 SendEvent(ButtonEvent, (byte)settings.ButtonCode);
             Settings = settings;
@@ -243,7 +266,17 @@ namespace CoreBluetooth
                     r[1] = StatusFailed;
                     break;
             }
+            if (m[0] == StorageWrite || m[0] == StorageDelete || m[0] == StorageDeleteAll)
+                SaveFlash();
             return r.ToArray();
+        }
+
+        /// <summary> Writes the tables and the firmware version to the key's file, whole or not at all. </summary>
+        void SaveFlash()
+        {
+            string temp = flashPath + ".tmp";
+            File.WriteAllText(temp, JsonSerializer.Serialize(new Flash { FirmwareVersion = firmwareVersion, Tables = tables }));
+            File.Move(temp, flashPath, true);
         }
 
         byte[] Properties()
@@ -414,7 +447,10 @@ namespace CoreBluetooth
                     return;
                 }
                 if (firstBlock != null)
+                {
                     firmwareVersion = $"{firstBlock[0]}.{firstBlock[1]}.{BinaryPrimitives.ReadUInt16LittleEndian(firstBlock.AsSpan(2))}";
+                    SaveFlash();
+                }
             }
             SwitchMode(false);
         }
