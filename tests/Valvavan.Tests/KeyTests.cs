@@ -69,6 +69,7 @@ namespace Valvavan.Tests
                 Assert.Contains(host.Key.Identifier, SettingsFile(host));
                 Harness.Portal.Start();
                 host.Logon();
+                host.WaitLoaded(id);
                 host.Ui.Request(ServerRequest.InitializeDevice, ("Id", id), ("Login", Harness.Portal.Login), ("Password", Harness.Portal.Password)).AssertOk();
                 host.WaitLoaded(id);
 
