@@ -61,17 +61,12 @@ namespace Valvavan.Tests
                 Assert.Empty(host.Ui.Request(ServerRequest.GetDevices).List("storedDevices"));
 
                 mark = host.Ui.Mark;
-                host.ConnectKey();
+                host.InitializeKey();
                 var device = host.WaitDevice(id, x => x.Bool("IsConnected"), mark);
                 Assert.Equal(host.Key.Name, device.Str("Name"));
                 Assert.Equal("1.2.10", device.Str("FirmwareVersion"));
                 Assert.Equal(host.Key.SerialNumber, device.Str("SerialNo"));
                 Assert.Contains(host.Key.Identifier, SettingsFile(host));
-                Harness.Portal.Start();
-                host.Logon();
-                host.WaitLoaded(id);
-                host.Ui.Request(ServerRequest.InitializeDevice, ("Id", id), ("Login", Harness.Portal.Login), ("Password", Harness.Portal.Password)).AssertOk();
-                host.WaitLoaded(id);
 
                 mark = host.Ui.Mark;
                 host.Restart();

@@ -24,7 +24,7 @@ namespace Valvavan.Tests
         {
             using (var host = new DaemonHost())
             {
-                var id = Initialize(host);
+                var id = host.InitializeKey();
                 Update(host, id, false, "", ScreenPassword).AssertError(ValvavanErrorCode.SettingsLoginEmpty);
                 Update(host, id, false, "me", null).AssertError(ValvavanErrorCode.SettingsPasswordEmpty);
                 Update(host, new NSUuid(Guid.NewGuid()), false, "me", ScreenPassword).AssertError(ValvavanErrorCode.ErrorSendingCliCommand);
@@ -217,18 +217,10 @@ namespace Valvavan.Tests
             Assert.Equal(code, ex.ErrorCode);
         }
 
-        static NSUuid Initialize(DaemonHost host)
-        {
-            var id = host.LogonWithKey();
-            host.Ui.Request(ServerRequest.InitializeDevice, ("Id", id), ("Login", Harness.Portal.Login), ("Password", Harness.Portal.Password)).AssertOk();
-            host.WaitLoaded(id);
-            return id;
-        }
-
         /// <summary> Proximity on, as in the README; returns once the monitor has seen the key near. </summary>
         static NSUuid Enable(DaemonHost host, bool manual)
         {
-            var id = Initialize(host);
+            var id = host.InitializeKey();
             host.Ui.Request(ServerRequest.StartProximityMonitoring).AssertOk();
             Update(host, id, manual, "me", ScreenPassword).AssertOk();
             WaitReadings(host);

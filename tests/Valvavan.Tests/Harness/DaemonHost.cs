@@ -249,6 +249,15 @@ namespace Valvavan.Tests.Harness
             return id;
         }
 
+        /// <summary> Logged on, with the key connected, initialized for the user and its accounts loaded. </summary>
+        public NSUuid InitializeKey()
+        {
+            var id = LogonWithKey();
+            Ui.Request(ServerRequest.InitializeDevice, ("Id", id), ("Login", Portal.Login), ("Password", Portal.Password)).AssertOk();
+            WaitLoaded(id);
+            return id;
+        }
+
         /// <summary> Waits until the password manager has read the key's storage. </summary>
         public void WaitLoaded(NSUuid id)
         {
