@@ -266,8 +266,6 @@ namespace CoreBluetooth
                     r[1] = StatusFailed;
                     break;
             }
-            if (m[0] == StorageWrite || m[0] == StorageDelete || m[0] == StorageDeleteAll)
-                SaveFlash();
             return r.ToArray();
         }
 
@@ -327,14 +325,19 @@ namespace CoreBluetooth
             return tables.Values.Sum(t => t.Values.Sum(v => 4 + v.Length));
         }
 
-        /// <summary> A change to any other table stores the time in the timestamp table. </summary>
+        /// <summary>
+        /// Follows each storage change: a change to any other table stores the time in the
+        /// timestamp table, then the flash is saved.
+        /// </summary>
         void Touch(short tableNo)
         {
-            if (tableNo == TimestampTable)
-                return;
-            byte[] time = new byte[8];
-            BinaryPrimitives.WriteInt64LittleEndian(time, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-            Table(TimestampTable)[TimestampKey] = time;
+            if (tableNo != TimestampTable)
+            {
+                byte[] time = new byte[8];
+                BinaryPrimitives.WriteInt64LittleEndian(time, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+                Table(TimestampTable)[TimestampKey] = time;
+            }
+            SaveFlash();
         }
 
         KeyValuePair<short, byte[]> Lookup(short tableNo, int offset, short after, byte[] value)
