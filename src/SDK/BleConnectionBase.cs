@@ -225,11 +225,11 @@ namespace Valvavan.SDK
             {
                 await SendLoopAsync(transmit);
             }
-            catch (ValvavanException ex)
+            catch (Exception ex)
             {
-                // A send on a closed link fails the request; escaping this async void method it
-                // would end the process.
-                HandleTransmitError(ex.ErrorCode);
+                // A failed send, on a closed link or otherwise, fails the request; escaping this
+                // async void method it would end the process.
+                HandleTransmitError((ex as ValvavanException)?.ErrorCode ?? ValvavanErrorCode.UnknownError);
             }
         }
 
@@ -446,7 +446,9 @@ namespace Valvavan.SDK
                     {
                         foreach (var awaiter in connectAwaiters)
                         {
-                            awaiter.cancellationTokenRegistration.Dispose();
+                            // Unregister does not wait for a cancel callback that runs now and
+                            // waits for this lock.
+                            awaiter.cancellationTokenRegistration.Unregister();
                             awaiter.timeoutDelayTaskCancellationTokenSource?.Cancel();
                             awaiter.completionSource.SetResultAsync<object>(null);
                         }
@@ -621,6 +623,7 @@ namespace Valvavan.SDK
                     var item = connectAwaiters[index];
                     item.timeoutDelayTaskCancellationTokenSource?.Cancel();
                     connectAwaiters.RemoveAt(index);
+                    completionSource.SetExceptionAsync<object>(new OperationCanceledException());
                 }
             }
         }
@@ -640,8 +643,9 @@ namespace Valvavan.SDK
                     var item = connectAwaiters[index];
 
                     // cancel cancellationToken registration
-                    item.cancellationTokenRegistration.Dispose();
+                    item.cancellationTokenRegistration.Unregister();
                     connectAwaiters.RemoveAt(index);
+                    completionSource.SetExceptionAsync<object>(new TimeoutException());
                 }
             }
         }

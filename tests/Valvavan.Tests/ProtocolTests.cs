@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Valvavan.Infrastructure;
 using Valvavan.SDK;
@@ -137,6 +138,18 @@ namespace Valvavan.Tests
             link.Answer = p => throw new ValvavanException(ValvavanErrorCode.BleConnectionClosed);
             Assert.Equal(ValvavanErrorCode.BleConnectionClosed, ErrorOf(new HidInputCommand("x").RunAsync(link, true, 5000)));
             Assert.Equal(ConnectionState.Disconnected, link.State);
+            // So does a write that fails in any other way.
+            link.Connect();
+            link.Answer = p => throw new InvalidOperationException("write failed");
+            Assert.Equal(ValvavanErrorCode.UnknownError, ErrorOf(new HidInputCommand("x").RunAsync(link, true, 5000)));
+            Assert.Equal(ConnectionState.Disconnected, link.State);
+
+            // Waiting for a connection ends at its timeout or at its cancellation.
+            Assert.IsType<TimeoutException>(Assert.ThrowsAny<AggregateException>(() => link.WaitForConnect(false, 100).Wait(10000)).InnerException);
+            var cancel = new CancellationTokenSource();
+            var connecting = link.WaitForConnect(false, -1, cancel.Token);
+            cancel.Cancel();
+            Assert.IsAssignableFrom<OperationCanceledException>(Assert.ThrowsAny<AggregateException>(() => connecting.Wait(10000)).InnerException);
         }
 
         [Fact]
