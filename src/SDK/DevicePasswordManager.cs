@@ -930,7 +930,10 @@ namespace Valvavan.SDK
                     if (!String.IsNullOrWhiteSpace(apps))
                         appsKey = await storage.WriteAsync(appsTableNo, appsKey, key, apps);
                     else if (appsKey > 0)
+                    {
                         await storage.DeleteAsync(appsTableNo, appsKey);
+                        appsKey = 0;
+                    }
                 }
 
                 // Save to PM_URLS if changed
@@ -939,7 +942,10 @@ namespace Valvavan.SDK
                     if (!String.IsNullOrEmpty(urls))
                         urlsKey = await storage.WriteAsync((short)StorageTable.PM_URLS, urlsKey, key, urls);
                     else if (urlsKey > 0)
+                    {
                         await storage.DeleteAsync((short)StorageTable.PM_URLS, urlsKey);
+                        urlsKey = 0;
+                    }
                 }
 
                 // The in-memory model is updated only after every device write has succeeded, so a

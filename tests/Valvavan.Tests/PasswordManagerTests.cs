@@ -72,12 +72,23 @@ namespace Valvavan.Tests
                 Save(host, id, key, "Webmail", null, "bob").AssertOk();
                 host.Ui.WaitEvent(ServerEvent.PmAccountsChanged, x => x.List("changedItems").Any(a => a.Int("Key") == key && a.Str("Name") == "Webmail"), mark);
                 Assert.Null(Account(host, id, "Mail"));
+                // The change cleared the apps and urls; the next account takes their freed records.
+                Save(host, id, 0, "Chat", "pw", "carol", null, "Chat", "chat.example.com").AssertOk();
 
                 mark = host.Ui.Mark;
                 host.Ui.Request(ServerRequest.RemovePmAccount, ("Id", id), ("Key", key)).AssertOk();
                 host.Ui.WaitEvent(ServerEvent.PmAccountsChanged, x => x.List("deletedItems").Any(a => a.Int("Key") == key), mark);
                 Assert.Null(Account(host, id, "Webmail"));
                 Assert.DoesNotContain("bob", Logins(host, id));
+
+                // The other account's records are still on the key when it is read again.
+                mark = host.Ui.Mark;
+                host.Restart();
+                host.WaitDevice(id, x => x.Bool("IsConnected") && x.Bool("IsPropertiesLoaded"), mark);
+                host.WaitLoaded(id);
+                host.Logon();
+                var chat = Account(host, id, "Chat");
+                Assert.Equal(("Chat", "chat.example.com"), (chat.Str("Apps"), chat.Str("Urls")));
             }
         }
 
