@@ -117,8 +117,10 @@ namespace Valvavan.SDK
                     }
 
                     // This runs after loading so FindAccount can see whether the
-                    // "##account_password" entry already exists on the key before creating it.
-                    await UpdateAccountPasswordOnDevice();
+                    // "##account_password" entry already exists on the key before creating it. A
+                    // search by url loads only its matches, which cannot show that.
+                    if (searchUrl == null)
+                        await UpdateAccountPasswordOnDevice();
                     // An undefined timestamp is replaced by the current Unix time before it is
                     // stored, so the next load compares against a real value.
                     timestampFromDevice = await UpdateTimestampOnDevice(timestampFromDevice);
@@ -196,22 +198,28 @@ namespace Valvavan.SDK
 
         async Task LoadLogins()
         {
-            logins.Clear();
+            lock (logins)
+                logins.Clear();
 
             Tuple<short, string> tuple = await storage.GetFirstRecordAsStringAsync((short)StorageTable.LOGINS);
             while (tuple != null && !canceled)
             {
-                logins.Add(new PmLoginModel(tuple.Item1, tuple.Item2));
+                lock (logins)
+                    logins.Add(new PmLoginModel(tuple.Item1, tuple.Item2));
                 tuple = await storage.GetNextRecordAsStringAsync();
             }
         }
 
         /// <summary>
-        /// The search path does not clear accounts or logins first. Each reload appends the matches
-        /// to whatever the lists already hold.
+        /// Each reload replaces the accounts and logins with the matches of the search.
         /// </summary>
         async Task LoadPasswordsByUrl()
         {
+            lock (logins)
+                logins.Clear();
+            lock (accounts)
+                accounts.Clear();
+
             // Search by url and get record ID from the accounts table
             Tuple<short, string> tuple = await storage.LookupFirstStringAsync((short)StorageTable.PM_URLS, 2, searchUrl);
             while (tuple != null && !canceled)
@@ -247,11 +255,13 @@ namespace Valvavan.SDK
                     // Key 0 means no login, so nothing is added. The string read for key 0 is
                     // still stored on the account.
                     if (loginKey > 0)
-                        logins.Add(new PmLoginModel(loginKey, login));
+                        lock (logins)
+                            logins.Add(new PmLoginModel(loginKey, login));
 
                     // The -1 apps key marks apps as not loaded in this mode, as distinct from 0,
                     // which means no apps record.
-                    accounts.Add(new PmAccountModel(device.Id, accountKey, name, loginKey, login, -1, null, urlsKey, urls, otpKey));
+                    lock (accounts)
+                        accounts.Add(new PmAccountModel(device.Id, accountKey, name, loginKey, login, -1, null, urlsKey, urls, otpKey));
                 }
 
                 tuple = await storage.LookupNextStringAsync();
@@ -294,7 +304,8 @@ namespace Valvavan.SDK
         /// </summary>
         async Task LoadAccounts()
         {
-            accounts.Clear();
+            lock (accounts)
+                accounts.Clear();
 
             // Loading base accounts
 
@@ -319,7 +330,8 @@ namespace Valvavan.SDK
                 // If no login has that key, Login stays null. This covers key 0.
                 var login = FindLogin(loginKey)?.Login;
 
-                accounts.Add(new PmAccountModel(device.Id, accountKey, name, loginKey, login, 0, null, 0, null, otpKey));
+                lock (accounts)
+                    accounts.Add(new PmAccountModel(device.Id, accountKey, name, loginKey, login, 0, null, 0, null, otpKey));
 
                 tuple = await storage.GetNextRecordAsync();
             }
@@ -459,43 +471,49 @@ namespace Valvavan.SDK
 
         public PmLoginModel FindLogin(short key)
         {
-            return Logins.FirstOrDefault(x => x.Key == key);
+            lock (logins)
+                return Logins.FirstOrDefault(x => x.Key == key);
         }
 
         public PmLoginModel FindLogin(string login)
         {
             // Login matching ignores case, so "Bob" and "bob" share one login record.
-            return Logins.FirstOrDefault(x => x.Login.Equals(login, StringComparison.OrdinalIgnoreCase));
+            lock (logins)
+                return Logins.FirstOrDefault(x => x.Login.Equals(login, StringComparison.OrdinalIgnoreCase));
         }
 
         public PmAccountModel FindAccount(short key)
         {
-            return Accounts.FirstOrDefault(x => x.Key == key);
+            lock (accounts)
+                return Accounts.FirstOrDefault(x => x.Key == key);
         }
 
         public PmAccountModel FindAccount(string name)
         {
-            return Accounts.FirstOrDefault(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+            lock (accounts)
+                return Accounts.FirstOrDefault(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
         }
 
         public PmAccountModel FindAccount(string name, short loginKey)
         {
             // Account names need only be unique per login. The same name may appear under
             // different logins.
-            return Accounts.FirstOrDefault(x => x.LoginKey == loginKey &&
-                x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+            lock (accounts)
+                return Accounts.FirstOrDefault(x => x.LoginKey == loginKey &&
+                    x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
         }
 
         public PmAccountModel FindAccountByLoginKey(short loginKey)
         {
-            return Accounts.FirstOrDefault(x => x.LoginKey == loginKey);
+            lock (accounts)
+                return Accounts.FirstOrDefault(x => x.LoginKey == loginKey);
         }
 
         public List<PmAccountModel> FindAccountsByAppInfo(AppInfo appInfo)
         {
             List<PmAccountModel> result = new List<PmAccountModel>();
 
-            foreach (PmAccountModel account in Accounts)
+            foreach (PmAccountModel account in CopyOfAccounts())
             {
                 // Find login
                 PmLoginModel login = FindLogin(account.LoginKey);
@@ -517,7 +535,7 @@ namespace Valvavan.SDK
         {
             List<PmAccountModel> result = new List<PmAccountModel>();
 
-            foreach (PmAccountModel account in Accounts.Where(x => x.OtpKey > 0))
+            foreach (PmAccountModel account in CopyOfAccounts().Where(x => x.OtpKey > 0))
             {
                 // Find login
                 PmLoginModel login = FindLogin(account.LoginKey);
@@ -538,7 +556,7 @@ namespace Valvavan.SDK
         {
             List<PmAccountModel> result = new List<PmAccountModel>();
 
-            foreach (PmAccountModel account in Accounts)
+            foreach (PmAccountModel account in CopyOfAccounts())
             {
                 if (string.Equals(account.Login, login, StringComparison.OrdinalIgnoreCase) && account.OtpKey > 0)
                 {
@@ -553,7 +571,7 @@ namespace Valvavan.SDK
         {
             List<PmAccountModel> result = new List<PmAccountModel>();
 
-            foreach (PmAccountModel account in Accounts)
+            foreach (PmAccountModel account in CopyOfAccounts())
             {
                 if (account.OtpKey > 0)
                 {
@@ -562,6 +580,13 @@ namespace Valvavan.SDK
             }
 
             return result;
+        }
+
+        /// <summary> Taken under the lock, because the background load changes the list while callers read it. </summary>
+        List<PmAccountModel> CopyOfAccounts()
+        {
+            lock (accounts)
+                return accounts.ToList();
         }
 
         public string GetLoginByKey(short key)
@@ -710,7 +735,8 @@ namespace Valvavan.SDK
                 // Delete login
                 await storage.DeleteAsync((short)StorageTable.LOGINS, loginKey);
                 // Remove receives null and does nothing if the login was not in the list.
-                Logins.Remove(FindLogin(loginKey));
+                lock (logins)
+                    Logins.Remove(FindLogin(loginKey));
             }
         }
 
@@ -773,7 +799,8 @@ namespace Valvavan.SDK
                 await ClearPlatformSpecificTable(StorageTable.WINDOWS_CREDENTIALS, key);
             }
 
-            Accounts.Remove(account);
+            lock (accounts)
+                Accounts.Remove(account);
             AddToDeleted(account.Key);
 
             if (account.LoginKey > 0)
@@ -817,7 +844,8 @@ namespace Valvavan.SDK
 
                     // Add to logins list
                     PmLoginModel login = new PmLoginModel(loginKey, newLogin);
-                    Logins.Add(login);
+                    lock (logins)
+                        Logins.Add(login);
                 }
                 else
                 {
@@ -992,7 +1020,8 @@ namespace Valvavan.SDK
                 var model = new PmAccountModel(device.Id, newKey, name, loginKey, login, appsKey, apps, urlsKey, urls, otpKey);
 
                 // Add to accounts list
-                Accounts.Add(model);
+                lock (accounts)
+                    Accounts.Add(model);
 
                 AddToNew(model);
 

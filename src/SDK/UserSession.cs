@@ -217,13 +217,18 @@ namespace Valvavan.SDK
         public IEnumerable<PmAccountModel> GetPmAccounts(string deviceId)
         {
             CheckLoggedOn();
-            return GetDevicePasswordManager(deviceId).Accounts.ToList();
+            // The password manager's background load changes the list under this lock.
+            List<PmAccountModel> accounts = GetDevicePasswordManager(deviceId).Accounts;
+            lock (accounts)
+                return accounts.ToList();
         }
 
         public IEnumerable<PmLoginModel> GetPmLogins(string deviceId)
         {
             CheckLoggedOn();
-            return GetDevicePasswordManager(deviceId).Logins.ToList();
+            List<PmLoginModel> logins = GetDevicePasswordManager(deviceId).Logins;
+            lock (logins)
+                return logins.ToList();
         }
 
         public async Task SavePmAccountAsync(string deviceId, short key, string name, string password, string login, string otpSecret, string apps, string urls)
