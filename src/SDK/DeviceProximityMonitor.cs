@@ -303,11 +303,12 @@ namespace Valvavan.SDK
                 if (timeLeft.TotalMilliseconds > 0)
                     await Task.Delay(timeLeft);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // If boosting fails, this value makes the later check compare LockProximity's own
-                // proximity, in RSSI terms, against LockProximity.
-                maxRssi = LockProximity;
+                WriteLine(ex, LogErrorSeverity.Error);
+                // If boosting fails, no peak is known: the later check finds proximity 0, at or
+                // below LockProximity, unless a stronger reading still arrives.
+                maxRssi = int.MinValue;
             }
             finally
             {
