@@ -41,7 +41,7 @@ namespace Valvavan.SDK
             {
                 InProgress = false;
             }
-            else if (data[1] == 0xE2)
+            else if (data.Length > 1 && data[1] == 0xE2)
             {
                 // Status 0xE2 is not an error here: Result is reset to Ok and InProgress stays
                 // true, so the uploader waits on the connection.
