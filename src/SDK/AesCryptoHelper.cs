@@ -72,13 +72,14 @@ namespace Valvavan.SDK
 
         public byte[] CreateRandomBuf(int size)
         {
-            RNGCryptoServiceProvider rngCsp = new RNGCryptoServiceProvider();
+            using (RNGCryptoServiceProvider rngCsp = new RNGCryptoServiceProvider())
+            {
+                // A negative size throws OverflowException; zero yields an empty array.
+                byte[] randomNumber = new byte[size];
+                rngCsp.GetBytes(randomNumber);
 
-            // A negative size throws OverflowException; zero yields an empty array.
-            byte[] randomNumber = new byte[size];
-            rngCsp.GetBytes(randomNumber);
-
-            return randomNumber;
+                return randomNumber;
+            }
         }
     }
 }
