@@ -208,7 +208,8 @@ namespace Valvavan.MaciosSDK
         {
             await Task.Delay(timeout);
 
-            if (!wasConnected)
+            // A destroyed connection has nothing left to retry.
+            if (!wasConnected && connectionManager != null)
             {
                 unsuccessfulReconnectCount++;
 
@@ -222,6 +223,7 @@ namespace Valvavan.MaciosSDK
                 {
                     //try to connect to device again
                     Disconnect();
+                    CheckFirstConnectAfterTimeout(timeout);
                 }
             }
         }
@@ -239,6 +241,7 @@ namespace Valvavan.MaciosSDK
                 peripheral.DiscoveredService -= OnServicesDiscovered;
                 peripheral.DiscoveredCharacteristic -= OnCharacteristicsDiscovered;
                 peripheral.UpdatedNotificationState -= OnNotificationStateUpdated;
+                peripheral.UpdatedCharacterteristicValue -= OnCharacteristicNotification;
             }
 
             connectionManager = null;
