@@ -26,6 +26,7 @@ namespace Valvavan.MaciosSDK
         /// </summary>
         private Dictionary<CBPeripheral, BleConnection> peripheralToConnectionMap = new Dictionary<CBPeripheral, BleConnection>();
         private readonly object discoveryStateLock = new object();
+        private readonly object adapterStateLock = new object();
         /// <summary>
         /// Milliseconds (30 s) allowed for a freshly discovered device to send its first
         /// notification before a retry.
@@ -114,12 +115,6 @@ namespace Valvavan.MaciosSDK
                     awaiter.cancellationTokenRegistration.Dispose();
                     TaskCompletionSource<IBleConnection> completionSource = awaiter.completionSource;
 
-#pragma warning disable 4014
-                    // Completed on the thread pool so continuations of the awaiting caller do not
-                    // run inside the CoreBluetooth callback.
-                    Task.Run(() => completionSource.TrySetResult(connection));
-#pragma warning restore 4014
-
                     // The awaiter is reset so a later boot search starts from an empty state.
                     awaiter.nonBootName = null;
                     awaiter.completionSource = null;
@@ -130,6 +125,13 @@ namespace Valvavan.MaciosSDK
                         discoveryMode = DiscoveryMode.Disabled;
                         centralManager.StopScan();
                     }
+
+#pragma warning disable 4014
+                    // Completed on the thread pool so continuations of the awaiting caller do not
+                    // run inside the CoreBluetooth callback. Completed last, so a caller that
+                    // starts a scan or another boot search at once finds the search ended.
+                    Task.Run(() => completionSource.TrySetResult(connection));
+#pragma warning restore 4014
                 }
             }
             else
@@ -256,9 +258,13 @@ namespace Valvavan.MaciosSDK
                 AddConnectionFromPeripheral(peripheral, 0);
             }
 
-            // Only moves to PoweredOn if no other state change happened while loading.
-            if (State == BluetoothAdapterState.LoadingKnownDevices)
-                State = BluetoothAdapterState.PoweredOn;
+            // Only moves to PoweredOn if no other state change happened while loading; the
+            // check and the set hold the lock, so a power-off in between is not overwritten.
+            lock (adapterStateLock)
+            {
+                if (State == BluetoothAdapterState.LoadingKnownDevices)
+                    State = BluetoothAdapterState.PoweredOn;
+            }
         }
 
         /// <summary>
@@ -620,16 +626,19 @@ namespace Valvavan.MaciosSDK
             }
             private set
             {
-                if (adapterState != value)
+                lock (adapterStateLock)
                 {
-                    BluetoothAdapterState oldAdapterState = adapterState;
-                    adapterState = value;
-#pragma warning disable 4014
-                    Task.Run(() =>
+                    if (adapterState != value)
                     {
-                        AdapterStateChanged?.Invoke(this, new AdapterStateChangedEventArgs(oldAdapterState, value));
-                    });
+                        BluetoothAdapterState oldAdapterState = adapterState;
+                        adapterState = value;
+#pragma warning disable 4014
+                        Task.Run(() =>
+                        {
+                            AdapterStateChanged?.Invoke(this, new AdapterStateChangedEventArgs(oldAdapterState, value));
+                        });
 #pragma warning restore 4014
+                    }
                 }
             }
         }
