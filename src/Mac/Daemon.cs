@@ -20,6 +20,7 @@ namespace Valvavan.Mac
 		DeviceFactory deviceFactory;
 		MacEnvironment environment;
 		int proximityMonitoring;
+		readonly object proximityMonitoringLocker = new object();
 		LongOperation firmwareUpdateLongOperation;
 
 		public void Init()
@@ -96,8 +97,8 @@ namespace Valvavan.Mac
 					{
 						case ServerRequest.Ping: Ping(result); break;
 						case ServerRequest.MakeSound: await MakeSound(parameters); break;
-						case ServerRequest.StartProximityMonitoring: proximityMonitoring++; break;
-						case ServerRequest.StopProximityMonitoring: if (proximityMonitoring > 0) proximityMonitoring--; break;
+						case ServerRequest.StartProximityMonitoring: lock (proximityMonitoringLocker) proximityMonitoring++; break;
+						case ServerRequest.StopProximityMonitoring: lock (proximityMonitoringLocker) if (proximityMonitoring > 0) proximityMonitoring--; break;
 						case ServerRequest.InputTextViaHid: await InputText(parameters); break;
 						case ServerRequest.Logon: await Logon(parameters, result); break;
 						case ServerRequest.Logout: await Logout(parameters, result); break;
@@ -347,12 +348,18 @@ namespace Valvavan.Mac
 
 		async Task CheckForFirmwareUpdates(NSMutableDictionary result)
 		{
+			if (user == null)
+				throw new ValvavanException(ValvavanErrorCode.LogonIsRequired);
+
 			int count = await user.CheckFirmwareUpdateAsync(false);
 			result.SetValueForKey(GetNSObject(count), new NSString("FoundUpdatesCount"));
 		}
 
 		void SkipFirmwareUpdate(NSDictionary parameters)
 		{
+			if (user == null)
+				throw new ValvavanException(ValvavanErrorCode.LogonIsRequired);
+
 			NSUuid id = MacUtils.GetParamAsUuid(parameters, "Id");
 			string version = MacUtils.GetParamAsString(parameters, "Version");
 
@@ -361,6 +368,9 @@ namespace Valvavan.Mac
 
 		void GetAvailableFwVersion(NSDictionary parameters, NSMutableDictionary result)
 		{
+			if (user == null)
+				throw new ValvavanException(ValvavanErrorCode.LogonIsRequired);
+
 			NSUuid id = MacUtils.GetParamAsUuid(parameters, "Id");
 			result.SetValueForKey(id, new NSString("Id"));
 
