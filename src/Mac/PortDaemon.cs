@@ -74,10 +74,12 @@ namespace Valvavan.Mac
         {
             lock (sendLocker)
             {
-                CFMessagePort outPort = CFMessagePort.CreateRemotePort(CFAllocator.Default, ClientPortName);
-                if (outPort == null)
-                    return;
-                outPort.SendRequest(type, data, PortSendTimeout, PortReceiveTimeout, NSString.Empty, out NSData responce);
+                using (CFMessagePort outPort = CFMessagePort.CreateRemotePort(CFAllocator.Default, ClientPortName))
+                {
+                    if (outPort == null)
+                        return;
+                    outPort.SendRequest(type, data, PortSendTimeout, PortReceiveTimeout, NSString.Empty, out NSData responce);
+                }
             }
         }
 

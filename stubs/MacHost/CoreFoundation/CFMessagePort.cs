@@ -23,7 +23,7 @@ namespace CoreFoundation
         }
     }
 
-    public class CFMessagePort
+    public class CFMessagePort : IDisposable
     {
         // The CFMessagePortSendRequest result codes.
         const int Success = 0;
@@ -41,6 +41,7 @@ namespace CoreFoundation
         readonly Queue<Message> pending = new Queue<Message>();
         CFRunLoop loop;
         CFRunLoopSource source;
+        bool disposed;
 
         class Message
         {
@@ -147,6 +148,8 @@ namespace CoreFoundation
         public int SendRequest(int msgid, NSData data, double sendTimeout, double rcvTimeout, NSString replyMode, out NSData replyData)
         {
             replyData = null;
+            if (disposed)
+                return IsInvalidError;
             using (Socket socket = NewSocket())
             {
                 try
@@ -201,6 +204,12 @@ namespace CoreFoundation
                     return IsTimeout(ex) ? ReceiveTimeoutError : TransportError;
                 }
             }
+        }
+
+        /// <summary> Releases the port: a remote port sends nothing more. </summary>
+        public void Dispose()
+        {
+            disposed = true;
         }
 
         void AcceptLoop(Socket listener)
