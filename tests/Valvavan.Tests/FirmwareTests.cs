@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Threading.Tasks;
 using Foundation;
 using Valvavan.Infrastructure;
@@ -155,6 +156,27 @@ namespace Valvavan.Tests
                 host.Ui.Request(ServerRequest.UpdateFirmware, ("Id", id), ("LongOperationId", lo), ("FilePath", path), ("UpdateBoot", true)).AssertOk();
                 host.Ui.Request(ServerRequest.UpdateFirmware, ("Id", id), ("LongOperationId", second), ("FilePath", path), ("UpdateBoot", true))
                     .AssertError(ValvavanErrorCode.DeviceIsAlreadyUpdating);
+                host.Ui.Request(ServerRequest.StopLongOperation, ("LongOperationId", lo), ("Timeout", 1000)).AssertOk();
+
+                Assert.True(WaitDone(host, lo, mark, ValvavanErrorCode.Cancelled).Bool("IsCanceled"));
+            }
+        }
+
+        [Fact]
+        public void StopLongOperationWhileTheBootloaderConnectsEndsTheUpdate()
+        {
+            using (var host = new DaemonHost())
+            {
+                var id = host.LogonWithKey();
+                string path = Path.Combine(host.Folder, "fw.img");
+                File.WriteAllBytes(path, FirmwareImage.Build(1, 3, 0));
+
+                int lo = host.ReserveLongOperation();
+                int mark = host.Ui.Mark;
+                host.Ui.Request(ServerRequest.UpdateFirmware, ("Id", id), ("LongOperationId", lo), ("FilePath", path), ("UpdateBoot", true)).AssertOk();
+                // The key drops its link to restart as its bootloader, whose link takes half a second to come up.
+                host.WaitDevice(id, x => !x.Bool("IsConnected"), mark);
+                Thread.Sleep(200);
                 host.Ui.Request(ServerRequest.StopLongOperation, ("LongOperationId", lo), ("Timeout", 1000)).AssertOk();
 
                 Assert.True(WaitDone(host, lo, mark, ValvavanErrorCode.Cancelled).Bool("IsCanceled"));

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using Valvavan.Infrastructure;
 using Valvavan.SDK;
@@ -144,12 +143,8 @@ namespace Valvavan.Tests
             Assert.Equal(ValvavanErrorCode.UnknownError, ErrorOf(new HidInputCommand("x").RunAsync(link, true, 5000)));
             Assert.Equal(ConnectionState.Disconnected, link.State);
 
-            // Waiting for a connection ends at its timeout or at its cancellation.
+            // Waiting for a connection ends at its timeout.
             Assert.IsType<TimeoutException>(Assert.ThrowsAny<AggregateException>(() => link.WaitForConnect(false, 100).Wait(10000)).InnerException);
-            var cancel = new CancellationTokenSource();
-            var connecting = link.WaitForConnect(false, -1, cancel.Token);
-            cancel.Cancel();
-            Assert.IsAssignableFrom<OperationCanceledException>(Assert.ThrowsAny<AggregateException>(() => connecting.Wait(10000)).InnerException);
         }
 
         [Fact]
