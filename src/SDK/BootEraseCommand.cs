@@ -41,9 +41,9 @@ namespace Valvavan.SDK
             {
                 InProgress = false;
             }
-            else if (data.Length > 1 && data[1] == 0xE2)
+            else if (data.Length > 1 && data[1] == (byte)BootCommandStatus.ERASE_REQ)
             {
-                // Status 0xE2 is not an error here: Result is reset to Ok and InProgress stays
+                // ERASE_REQ is not an error here: Result is reset to Ok and InProgress stays
                 // true, so the uploader waits on the connection.
                 InProgress = true;
                 Result = ValvavanErrorCode.Ok;

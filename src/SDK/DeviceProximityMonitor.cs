@@ -242,7 +242,7 @@ namespace Valvavan.SDK
             // A key of zero or less means no password slot is stored, and the caller then fails
             // with PasswordIsNotSaved.
             if (UnlockPasswordKey > 0)
-                return await dbStorage.ReadStringAsync(34, UnlockPasswordKey);
+                return await dbStorage.ReadStringAsync((short)StorageTable.PM_PASSWORDS, UnlockPasswordKey);
 
             return null;
         }

@@ -125,7 +125,7 @@ namespace Valvavan.SDK
             // Data
             byte[] xData = new byte[16];
             // Truncating division; the ushort cast holds only below 64 MiB.
-            ushort blockCount = (ushort)(size / 1024);
+            ushort blockCount = (ushort)(size / SIGN_SIZE);
             ushort crc = 0;
             offset += IV_SIZE; // Skip initial vector
             for (ushort blockNo = 0; blockNo < blockCount; ++blockNo)
