@@ -77,7 +77,7 @@ namespace Valvavan.SDK
 
         public void StartBackup(string password)
         {
-            var operation = Task.Run(async () =>
+            Task.Run(async () =>
             {
                 longOperation.Start();
 
@@ -121,7 +121,7 @@ namespace Valvavan.SDK
 
         public void StartRestore(string password)
         {
-            var operation = Task.Run(async () =>
+            Task.Run(async () =>
             {
                 longOperation.Start();
 

@@ -145,7 +145,7 @@ namespace Valvavan.SDK
                 offset += SIGN_SIZE;
 
                 // ProgressDidChange
-                longOperation.Progress = (((double)blockNo) / ((double)blockCount)) * 100;
+                longOperation.Progress = (((double)blockNo) / blockCount) * 100;
             }
             for (byte i = 0; i < 8; ++i)
             {
