@@ -145,19 +145,17 @@ namespace Valvavan.MaciosSDK
                 if (rssi == 0)
                     return;
 
-                bool hasCorrectServiceUuids = false;
+                bool hasLocalName = false;
                 foreach (var advEntry in args.AdvertisementData)
                 {
-                    // Despite the variable name, the check only requires the advertisement to
-                    // carry a local name key.
                     if (advEntry.Key as NSString == new NSString("kCBAdvDataLocalName"))
                     {
-                        hasCorrectServiceUuids = true;
+                        hasLocalName = true;
                         break;
                     }
                 }
 
-                if (!hasCorrectServiceUuids)
+                if (!hasLocalName)
                     return;
 
 
@@ -333,7 +331,7 @@ namespace Valvavan.MaciosSDK
             centralManager.CancelPeripheralConnection(perihperal);
         }
 
-        #region IConnectionManager implementation
+        #region IBleConnectionManager implementation
 
         /// <summary>
         /// May be called only once. Both branches create the central the same way, and work that
