@@ -98,8 +98,6 @@ namespace Valvavan.MaciosSDK
 
             if (secureService != null)
             {
-                // Device information is requested first because iOS does not resolve
-                // characteristics on two services at the same time.
                 if (deviceInfoService != null)  //iOS doesn't let resolve characteristics on two services simultaneously 
                     peripheral.DiscoverCharacteristics(deviceInfoService);
                 peripheral.DiscoverCharacteristics(secureService);
@@ -250,7 +248,7 @@ namespace Valvavan.MaciosSDK
             notifyCharacteristic = null;
         }
 
-        #region BleConnectionBase impmenetation
+        #region BleConnectionBase implementation
 
         /// <summary>
         /// The write is fire-and-forget without a response, so the returned task only reports that

@@ -46,7 +46,7 @@ namespace Valvavan.MaciosSDK
         }
 
         /// <summary>
-        /// The error argument is passed on, but the subscribers shown here do not read it.
+        /// The error argument is passed on, but its subscribers do not read it.
         /// </summary>
         public override void DisconnectedPeripheral(CBCentralManager central, CBPeripheral peripheral, NSError error)
         {
