@@ -1068,10 +1068,10 @@ namespace Valvavan.Mac
 				deviceDict.SetValueForKey(GetNSObject(device.ErrorMessage), new NSString("ErrorMessage"));
 				deviceDict.SetValueForKey(GetNSObject(device.IsConnected), new NSString("IsConnected"));
 				deviceDict.SetValueForKey(GetNSObject(device.Name ?? "Valvavan-xxxxx"), new NSString("Name"));
-				deviceDict.SetValueForKey(GetNSObject((int)device.DeviceType), new NSString("DeviceType"));
+				deviceDict.SetValueForKey(GetNSObject(device.DeviceType), new NSString("DeviceType"));
 				deviceDict.SetValueForKey(GetNSObject(BleUtils.GetHumanReadableDeviceType(device.DeviceType)), new NSString("DeviceTypeString"));
 				deviceDict.SetValueForKey(GetNSObject(device.FirmwareVersion), new NSString("FirmwareVersion")); 
-				deviceDict.SetValueForKey(GetNSObject((int)device.Temperature), new NSString("Temperature")); 
+				deviceDict.SetValueForKey(GetNSObject(device.Temperature), new NSString("Temperature")); 
 				deviceDict.SetValueForKey(GetNSObject(device.IsInitialized), new NSString("IsInitialized")); 
 				deviceDict.SetValueForKey(GetNSObject(device.SerialNo), new NSString("SerialNo"));
 				deviceDict.SetValueForKey(GetNSObject(device.ChipHardwareId), new NSString("ChipHardwareId"));

@@ -21,9 +21,9 @@ namespace Valvavan.MacBLE
 
         internal static string GetParamAsString(NSDictionary parameters, string name)
         {
-            // A missing key or a non-NSString value yields null, which the cast passes through as
-            // a null string.
-            return (string)(parameters.ValueForKey(new NSString(name)) as NSString);
+            // A missing key or a non-NSString value yields null, which the conversion passes through
+            // as a null string.
+            return parameters.ValueForKey(new NSString(name)) as NSString;
         }
 
         internal static bool GetParamAsBool(NSDictionary parameters, string name)
