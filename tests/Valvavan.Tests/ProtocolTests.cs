@@ -126,6 +126,8 @@ namespace Valvavan.Tests
             Assert.Equal(ValvavanErrorCode.DeviceNotConnected, ErrorOf(new BleDbStorage(device).GetUsageAsync()));
             Assert.Empty(link.Sent);
 
+            // The device loads its properties on each connect, so the steps below take a link of their own.
+            link = new ScriptedLink();
             // A command waiting for its reply fails when the link drops.
             link.Connect();
             var waiting = new HidInputCommand("x").RunAsync(link, true, 5000);
